@@ -23,10 +23,11 @@ namespace TELLERA.Tests
             return Read(path);
         }
 
-        // Splits a file into its records: a 2-byte length with the 4-byte header, the type, the data.
+        // Splits a file into its records, then deletes its temporary folder: a 2-byte length with the 4-byte header, the type, the data.
         private static List<(int Type, byte[] Data)> Read(string path)
         {
             byte[] file = File.ReadAllBytes(path);
+            Directory.Delete(Path.GetDirectoryName(path), true);
             var records = new List<(int, byte[])>();
             for (int at = 0, length; at < file.Length; at += length)
             {
