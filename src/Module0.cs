@@ -62,7 +62,7 @@ namespace TELLERA
         public static void acq(GDSIIout* gdsOUT, sbyte* strName)
         {
             Dates(gdsOUT, 0x0502);
-            Str(gdsOUT, 0x0606, MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)strName));
+            Str(gdsOUT, 0x0606, strName);
         }
 
         //EndStructure：写ENDSTR
@@ -141,7 +141,7 @@ namespace TELLERA
         public static void acj(GDSIIout* gdsOUT, sbyte* strName, int x, int y, short strans, double mag, double angle, short elflags, int plex)
         {
             Element(gdsOUT, 0x0A00, elflags, plex);
-            Str(gdsOUT, 0x1206, MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)strName));
+            Str(gdsOUT, 0x1206, strName);
             Transform(gdsOUT, strans, mag, angle);
             Int4(gdsOUT, 0x1003, x, y);
             Record(gdsOUT, 0x1100, default);
@@ -151,7 +151,7 @@ namespace TELLERA
         public static void ack(GDSIIout* gdsOUT, sbyte* strName, int* pointsX, int* pointsY, short col, short row, short strans, double mag, double angle0, short elflags, int plex)
         {
             Element(gdsOUT, 0x0B00, elflags, plex);
-            Str(gdsOUT, 0x1206, MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)strName));
+            Str(gdsOUT, 0x1206, strName);
             Transform(gdsOUT, strans, mag, angle0);
             Int2(gdsOUT, 0x1302, col, row);
             Int4(gdsOUT, 0x1003, [.. Points(pointsX, pointsY, 3)]);
@@ -169,7 +169,7 @@ namespace TELLERA
             Int4(gdsOUT, 0x0F03, width);
             Transform(gdsOUT, strans, mag, angle);
             Int4(gdsOUT, 0x1003, pointsX, pointsY);
-            Str(gdsOUT, 0x1906, MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)msg));
+            Str(gdsOUT, 0x1906, msg);
             Record(gdsOUT, 0x1100, default);
         }
 
@@ -231,6 +231,12 @@ namespace TELLERA
             var data = new byte[text.Length + text.Length % 2];
             text.CopyTo(data);
             Record(gdsOUT, type, data);
+        }
+
+        //以NUL结尾的8位字符串记录
+        private static void Str(GDSIIout* gdsOUT, int type, sbyte* text)
+        {
+            Str(gdsOUT, type, MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)text));
         }
 
         //BGNLIB、BGNSTR：当前的年、月、日、时、分、秒，写两次
