@@ -13,10 +13,10 @@ namespace TELLERA
         //构造函数：分配并初始化GDSIIout结构体
         public GDSIIExporter()
         {
-            // The native writer state lives in a fixed 192-byte block obtained from Module0.@new,
+            // The native writer state lives in a fixed 192-byte block obtained from GDSIIWriter.@new,
             // so this size must match what act initialises.
             strName = null;
-            void* memory = Module0.@new(192u);
+            void* memory = GDSIIWriter.@new(192u);
             bool constructed = false;
             // The flag records whether act returned. If act throws, the finally block releases the
             // raw block so no half-built writer is left behind.
@@ -24,13 +24,13 @@ namespace TELLERA
             {
                 // A null block from @new leaves gdsOUT null instead of calling act on it. Every
                 // later call passes gdsOUT straight to native code.
-                gdsOUT = memory != null ? Module0.act((GDSIIout*)memory) : null;
+                gdsOUT = memory != null ? GDSIIWriter.act((GDSIIout*)memory) : null;
                 constructed = true;
             }
             finally
             {
                 if (!constructed)
-                    Module0.delete(memory);
+                    GDSIIWriter.delete(memory);
             }
         }
 
@@ -43,14 +43,14 @@ namespace TELLERA
         {
             // Call this first. Structures are opened and closed between BeginLib and EndLib, and
             // EndLib comes last.
-            Module0.acs(gdsOUT, ConvertWideToChar(fileName), dbUnit, dbUnitInMeter);
+            GDSIIWriter.acs(gdsOUT, ConvertWideToChar(fileName), dbUnit, dbUnitInMeter);
         }
 
         //写GDSII文件：ENDLIB
         //void acn(GDSIIout *gdsOUT)
         public void EndLib()
         {
-            Module0.acn(gdsOUT);
+            GDSIIWriter.acn(gdsOUT);
         }
 
         //写GDSII文件：开启新的struct，下一步可以对该struct进行操作
@@ -60,14 +60,14 @@ namespace TELLERA
         {
             // Elements drawn after this call go into this structure until EndStructure. Sref and
             // Aref refer to structures by this same name.
-            Module0.acq(gdsOUT, ConvertWideToChar(strName));
+            GDSIIWriter.acq(gdsOUT, ConvertWideToChar(strName));
         }
 
         //写GDSII文件：结束当前的struct对象的编辑
         //void aca(GDSIIout *gdsOUT)
         public void EndStructure()
         {
-            Module0.aca(gdsOUT);
+            GDSIIWriter.aca(gdsOUT);
         }
 
         //画长方形
@@ -79,7 +79,7 @@ namespace TELLERA
         //void acb(GDSIIout *gdsOUT, int x1, int y1, int x2, int y2,short layer, short boxtype, short elflags, int plex)
         public void Box(int x1, int y1, int x2, int y2, short layer, short boxtype, short elflags, int plex)
         {
-            Module0.acb(gdsOUT, x1, y1, x2, y2, layer, boxtype, elflags, plex);
+            GDSIIWriter.acb(gdsOUT, x1, y1, x2, y2, layer, boxtype, elflags, plex);
         }
 
         //画长方形
@@ -93,7 +93,7 @@ namespace TELLERA
         //void acc(GDSIIout *gdsOUT, int x, int y, int w, int h,short layer, short boxtype, short elflags, int plex)
         public void BoxWH(int x, int y, int w, int h, short layer, short boxtype, short elflags, int plex)
         {
-            Module0.acc(gdsOUT, x, y, w, h, layer, boxtype, elflags, plex);
+            GDSIIWriter.acc(gdsOUT, x, y, w, h, layer, boxtype, elflags, plex);
         }
 
         //画正方形
@@ -106,7 +106,7 @@ namespace TELLERA
         //void acd(GDSIIout *gdsOUT, int x,int y, int side,short layer, short boxtype, short elflags, int plex)
         public void Square(int x, int y, int side, short layer, short boxtype, short elflags, int plex)
         {
-            Module0.acd(gdsOUT, x, y, side, layer, boxtype, elflags, plex);
+            GDSIIWriter.acd(gdsOUT, x, y, side, layer, boxtype, elflags, plex);
         }
 
         //画多变形
@@ -131,7 +131,7 @@ namespace TELLERA
 
             // The count is narrowed to short, so more than 32767 points wraps to a wrong or
             // negative count.
-            Module0.ace(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, layer, datatype, elflags, plex);
+            GDSIIWriter.ace(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, layer, datatype, elflags, plex);
             // The buffers are released right after the native call returns, so they are valid only
             // for the duration of that call.
             Marshal.FreeHGlobal(ptrX);
@@ -149,7 +149,7 @@ namespace TELLERA
         //void acf(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short segmentNum,short layer, short boxtype, short elflags, int plex)
         public void Circle(int centerX, int centerY, int radius, short segmentNum, short layer, short datatype, short elflags, int plex)
         {
-            Module0.acf(gdsOUT, centerX, centerY, radius, segmentNum, layer, datatype, elflags, plex);
+            GDSIIWriter.acf(gdsOUT, centerX, centerY, radius, segmentNum, layer, datatype, elflags, plex);
         }
 
         //画弧形
@@ -166,7 +166,7 @@ namespace TELLERA
         //void acm(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short startAng, short endAng, short segmentNum,int width,short layer, short boxtype,short pathtype, short elflags, int plex)
         public void Arc(int centerX, int centerY, int radius, double startAng, double endAng, short segmentNum, int width, short layer, short datatype, short pathtype, short elflags, int plex)
         {
-            Module0.acm(gdsOUT, centerX, centerY, radius, startAng, endAng, segmentNum, width, layer, datatype, pathtype, elflags, plex);
+            GDSIIWriter.acm(gdsOUT, centerX, centerY, radius, startAng, endAng, segmentNum, width, layer, datatype, pathtype, elflags, plex);
         }
 
         //画扇形
@@ -182,7 +182,7 @@ namespace TELLERA
         //void acg(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short startAng, short endAng, short segmentNum,short layer, short boxtype, short elflags,int plex)
         public void Sector(int centerX, int centerY, int radius, double startAng, double endAng, short segmentNum, short layer, short datatype, short elflags, int plex)
         {
-            Module0.acg(gdsOUT, centerX, centerY, radius, startAng, endAng, segmentNum, layer, datatype, elflags, plex);
+            GDSIIWriter.acg(gdsOUT, centerX, centerY, radius, startAng, endAng, segmentNum, layer, datatype, elflags, plex);
         }
 
         //导入之前的gdsii文件
@@ -196,7 +196,7 @@ namespace TELLERA
         //void acj(GDSIIout *gdsOUT, const short *strName, int x, int y, short strans, double mag, double angle, short elflags, int plex)
         public void Sref(string strName, int x, int y, short strans, double mag, double angle, short elflags, int plex)
         {
-            Module0.acj(gdsOUT, ConvertWideToChar(strName), x, y, strans, mag, angle, elflags, plex);
+            GDSIIWriter.acj(gdsOUT, ConvertWideToChar(strName), x, y, strans, mag, angle, elflags, plex);
         }
 
         //导入变量较多的gdsii文件
@@ -222,7 +222,7 @@ namespace TELLERA
             Marshal.Copy(pointsY, 0, ptrY, n);
             // As in Boundary, pointsY needs at least pointsX.Length entries, and the buffers are
             // freed once ack returns.
-            Module0.ack(gdsOUT, ConvertWideToChar(strName), (int*)ptrX, (int*)ptrY, col, row, strans, mag, angle0, elflags, plex);
+            GDSIIWriter.ack(gdsOUT, ConvertWideToChar(strName), (int*)ptrX, (int*)ptrY, col, row, strans, mag, angle0, elflags, plex);
             Marshal.FreeHGlobal(ptrX);
             Marshal.FreeHGlobal(ptrY);
         }
@@ -246,7 +246,7 @@ namespace TELLERA
             Marshal.Copy(pointsX, 0, ptrX, n);
             Marshal.Copy(pointsY, 0, ptrY, n);
 
-            Module0.ach(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, width, layer, datatype, pathtype, elflags, plex);
+            GDSIIWriter.ach(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, width, layer, datatype, pathtype, elflags, plex);
             Marshal.FreeHGlobal(ptrX);
             Marshal.FreeHGlobal(ptrY);
         }
@@ -266,7 +266,7 @@ namespace TELLERA
         //void aci(GDSIIout* gdsOUT, int pointsX, int pointsY, const char* msg, short layer, short type, short presentation,short pathtype, int width, short strans, double mag, double angle, short elflags, int plex)
         public void Text(int pointsX, int pointsY, string msg, short layer, short txtType, short presentation, short pathtype, int width, short strans, double mag, double angle, short elflags, int plex)
         {
-            Module0.aci(gdsOUT, pointsX, pointsY, ConvertWideToChar(msg), layer, txtType, presentation, pathtype, width, strans, mag, angle, elflags, plex);
+            GDSIIWriter.aci(gdsOUT, pointsX, pointsY, ConvertWideToChar(msg), layer, txtType, presentation, pathtype, width, strans, mag, angle, elflags, plex);
         }
 
         //画节点
@@ -287,7 +287,7 @@ namespace TELLERA
             Marshal.Copy(pointsX, 0, ptrX, n);
             Marshal.Copy(pointsY, 0, ptrY, n);
 
-            Module0.acl(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, layer, nodeType, elflags, plex);
+            GDSIIWriter.acl(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, layer, nodeType, elflags, plex);
             Marshal.FreeHGlobal(ptrX);
             Marshal.FreeHGlobal(ptrY);
 

@@ -16,7 +16,7 @@ namespace TELLERA
     }
 
     //GDSII写入器：每个函数把它的记录写进BeginLib打开的文件
-    internal static unsafe class Module0
+    internal static unsafe class GDSIIWriter
     {
         //分配非托管内存
         public static void* @new(uint size)
