@@ -14,17 +14,17 @@ namespace TELLERA
         public GDSIIExporter()
         {
             // The native writer state lives in a fixed 192-byte block obtained from GDSIIWriter.@new,
-            // so this size must match what act initialises.
+            // so this size must match what Init initialises.
             strName = null;
             void* memory = GDSIIWriter.@new(192u);
             bool constructed = false;
-            // The flag records whether act returned. If act throws, the finally block releases the
+            // The flag records whether Init returned. If Init throws, the finally block releases the
             // raw block so no half-built writer is left behind.
             try
             {
-                // A null block from @new leaves gdsOUT null instead of calling act on it. Every
+                // A null block from @new leaves gdsOUT null instead of calling Init on it. Every
                 // later call passes gdsOUT straight to native code.
-                gdsOUT = memory != null ? GDSIIWriter.act((GDSIIout*)memory) : null;
+                gdsOUT = memory != null ? GDSIIWriter.Init((GDSIIout*)memory) : null;
                 constructed = true;
             }
             finally
@@ -38,36 +38,36 @@ namespace TELLERA
         //const char *fileName  -> 文件路径
         //double dbUnit  ->  dbUnit长度（微米）
         //double dbUnitInMeter   ->  dbUnit长度（米）
-        //void acs(GDSIIout *gdsOUT, const short *fileName,double dbUnit,double dbUnitInMeter)
+        //void BeginLib(GDSIIout *gdsOUT, const short *fileName,double dbUnit,double dbUnitInMeter)
         public void BeginLib(string fileName, double dbUnit, double dbUnitInMeter)
         {
             // Call this first. Structures are opened and closed between BeginLib and EndLib, and
             // EndLib comes last.
-            GDSIIWriter.acs(gdsOUT, ConvertWideToChar(fileName), dbUnit, dbUnitInMeter);
+            GDSIIWriter.BeginLib(gdsOUT, ConvertWideToChar(fileName), dbUnit, dbUnitInMeter);
         }
 
         //写GDSII文件：ENDLIB
-        //void acn(GDSIIout *gdsOUT)
+        //void EndLib(GDSIIout *gdsOUT)
         public void EndLib()
         {
-            GDSIIWriter.acn(gdsOUT);
+            GDSIIWriter.EndLib(gdsOUT);
         }
 
         //写GDSII文件：开启新的struct，下一步可以对该struct进行操作
         //const char *strName
-        //void acq(GDSIIout *gdsOUT, const short *strName)
+        //void BeginStructure(GDSIIout *gdsOUT, const short *strName)
         public void BeginStructure(string strName)
         {
             // Elements drawn after this call go into this structure until EndStructure. Sref and
             // Aref refer to structures by this same name.
-            GDSIIWriter.acq(gdsOUT, ConvertWideToChar(strName));
+            GDSIIWriter.BeginStructure(gdsOUT, ConvertWideToChar(strName));
         }
 
         //写GDSII文件：结束当前的struct对象的编辑
-        //void aca(GDSIIout *gdsOUT)
+        //void EndStructure(GDSIIout *gdsOUT)
         public void EndStructure()
         {
-            GDSIIWriter.aca(gdsOUT);
+            GDSIIWriter.EndStructure(gdsOUT);
         }
 
         //画长方形
@@ -76,10 +76,10 @@ namespace TELLERA
         //short boxtype -> BOXTYPE，在GDSII文件中没有实际作用
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void acb(GDSIIout *gdsOUT, int x1, int y1, int x2, int y2,short layer, short boxtype, short elflags, int plex)
+        //void Box(GDSIIout *gdsOUT, int x1, int y1, int x2, int y2,short layer, short boxtype, short elflags, int plex)
         public void Box(int x1, int y1, int x2, int y2, short layer, short boxtype, short elflags, int plex)
         {
-            GDSIIWriter.acb(gdsOUT, x1, y1, x2, y2, layer, boxtype, elflags, plex);
+            GDSIIWriter.Box(gdsOUT, x1, y1, x2, y2, layer, boxtype, elflags, plex);
         }
 
         //画长方形
@@ -90,10 +90,10 @@ namespace TELLERA
         //short boxtype -> BOXTYPE，在GDSII文件中没有实际作用
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void acc(GDSIIout *gdsOUT, int x, int y, int w, int h,short layer, short boxtype, short elflags, int plex)
+        //void BoxWH(GDSIIout *gdsOUT, int x, int y, int w, int h,short layer, short boxtype, short elflags, int plex)
         public void BoxWH(int x, int y, int w, int h, short layer, short boxtype, short elflags, int plex)
         {
-            GDSIIWriter.acc(gdsOUT, x, y, w, h, layer, boxtype, elflags, plex);
+            GDSIIWriter.BoxWH(gdsOUT, x, y, w, h, layer, boxtype, elflags, plex);
         }
 
         //画正方形
@@ -103,10 +103,10 @@ namespace TELLERA
         //short boxtype -> BOXTYPE，在GDSII文件中没有实际作用
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void acd(GDSIIout *gdsOUT, int x,int y, int side,short layer, short boxtype, short elflags, int plex)
+        //void Square(GDSIIout *gdsOUT, int x,int y, int side,short layer, short boxtype, short elflags, int plex)
         public void Square(int x, int y, int side, short layer, short boxtype, short elflags, int plex)
         {
-            GDSIIWriter.acd(gdsOUT, x, y, side, layer, boxtype, elflags, plex);
+            GDSIIWriter.Square(gdsOUT, x, y, side, layer, boxtype, elflags, plex);
         }
 
         //画多变形
@@ -116,7 +116,7 @@ namespace TELLERA
         //short boxtype -> BOXTYPE，在GDSII文件中没有实际作用
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void ace(GDSIIout *gdsOUT, int *pointsX,int *pointsY,short count,short layer, short datatype, short elflags, int plex)
+        //void Boundary(GDSIIout *gdsOUT, int *pointsX,int *pointsY,short count,short layer, short datatype, short elflags, int plex)
         public void Boundary(int[] pointsX, int[] pointsY, short layer, short datatype, short elflags, int plex)
         {
             // The point count comes from pointsX alone, so pointsY must hold at least as many
@@ -131,7 +131,7 @@ namespace TELLERA
 
             // The count is narrowed to short, so more than 32767 points wraps to a wrong or
             // negative count.
-            GDSIIWriter.ace(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, layer, datatype, elflags, plex);
+            GDSIIWriter.Boundary(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, layer, datatype, elflags, plex);
             // The buffers are released right after the native call returns, so they are valid only
             // for the duration of that call.
             Marshal.FreeHGlobal(ptrX);
@@ -146,10 +146,10 @@ namespace TELLERA
         //short boxtype -> BOXTYPE，在GDSII文件中没有实际作用
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void acf(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short segmentNum,short layer, short boxtype, short elflags, int plex)
+        //void Circle(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short segmentNum,short layer, short boxtype, short elflags, int plex)
         public void Circle(int centerX, int centerY, int radius, short segmentNum, short layer, short datatype, short elflags, int plex)
         {
-            GDSIIWriter.acf(gdsOUT, centerX, centerY, radius, segmentNum, layer, datatype, elflags, plex);
+            GDSIIWriter.Circle(gdsOUT, centerX, centerY, radius, segmentNum, layer, datatype, elflags, plex);
         }
 
         //画弧形
@@ -163,10 +163,10 @@ namespace TELLERA
         //short boxtype -> BOXTYPE，在GDSII文件中没有实际作用
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void acm(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short startAng, short endAng, short segmentNum,int width,short layer, short boxtype,short pathtype, short elflags, int plex)
+        //void Arc(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short startAng, short endAng, short segmentNum,int width,short layer, short boxtype,short pathtype, short elflags, int plex)
         public void Arc(int centerX, int centerY, int radius, double startAng, double endAng, short segmentNum, int width, short layer, short datatype, short pathtype, short elflags, int plex)
         {
-            GDSIIWriter.acm(gdsOUT, centerX, centerY, radius, startAng, endAng, segmentNum, width, layer, datatype, pathtype, elflags, plex);
+            GDSIIWriter.Arc(gdsOUT, centerX, centerY, radius, startAng, endAng, segmentNum, width, layer, datatype, pathtype, elflags, plex);
         }
 
         //画扇形
@@ -179,10 +179,10 @@ namespace TELLERA
         //short boxtype -> BOXTYPE，在GDSII文件中没有实际作用
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void acg(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short startAng, short endAng, short segmentNum,short layer, short boxtype, short elflags,int plex)
+        //void Sector(GDSIIout *gdsOUT, int centerX, int centerY, int radius, short startAng, short endAng, short segmentNum,short layer, short boxtype, short elflags,int plex)
         public void Sector(int centerX, int centerY, int radius, double startAng, double endAng, short segmentNum, short layer, short datatype, short elflags, int plex)
         {
-            GDSIIWriter.acg(gdsOUT, centerX, centerY, radius, startAng, endAng, segmentNum, layer, datatype, elflags, plex);
+            GDSIIWriter.Sector(gdsOUT, centerX, centerY, radius, startAng, endAng, segmentNum, layer, datatype, elflags, plex);
         }
 
         //导入之前的gdsii文件
@@ -193,10 +193,10 @@ namespace TELLERA
         //double angle -> 逆时针旋转角度
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void acj(GDSIIout *gdsOUT, const short *strName, int x, int y, short strans, double mag, double angle, short elflags, int plex)
+        //void Sref(GDSIIout *gdsOUT, const short *strName, int x, int y, short strans, double mag, double angle, short elflags, int plex)
         public void Sref(string strName, int x, int y, short strans, double mag, double angle, short elflags, int plex)
         {
-            GDSIIWriter.acj(gdsOUT, ConvertWideToChar(strName), x, y, strans, mag, angle, elflags, plex);
+            GDSIIWriter.Sref(gdsOUT, ConvertWideToChar(strName), x, y, strans, mag, angle, elflags, plex);
         }
 
         //导入变量较多的gdsii文件
@@ -210,19 +210,19 @@ namespace TELLERA
         //double angle0 -> 逆时针旋转角度
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void ack(GDSIIout *gdsOUT, const short *strName,int *pointsX, int *pointsY, short col, short row, short strans, double mag, double angle0,short elflags, int plex)
+        //void Aref(GDSIIout *gdsOUT, const short *strName,int *pointsX, int *pointsY, short col, short row, short strans, double mag, double angle0,short elflags, int plex)
         public void Aref(string strName, int[] pointsX, int[] pointsY, short col, short row, short strans, double mag, double angle0, short elflags, int plex)
         {
-            // The count is used only to size and copy the buffers and is not passed to ack. col
-            // and row are passed separately, so the arrays must hold the points ack reads.
+            // The count is used only to size and copy the buffers and is not passed to GDSIIWriter.Aref. col
+            // and row are passed separately, so the arrays must hold the points GDSIIWriter.Aref reads.
             int n = pointsX.Length;
             IntPtr ptrX = Marshal.AllocHGlobal(n * sizeof(int));
             IntPtr ptrY = Marshal.AllocHGlobal(n * sizeof(int));
             Marshal.Copy(pointsX, 0, ptrX, n);
             Marshal.Copy(pointsY, 0, ptrY, n);
             // As in Boundary, pointsY needs at least pointsX.Length entries, and the buffers are
-            // freed once ack returns.
-            GDSIIWriter.ack(gdsOUT, ConvertWideToChar(strName), (int*)ptrX, (int*)ptrY, col, row, strans, mag, angle0, elflags, plex);
+            // freed once GDSIIWriter.Aref returns.
+            GDSIIWriter.Aref(gdsOUT, ConvertWideToChar(strName), (int*)ptrX, (int*)ptrY, col, row, strans, mag, angle0, elflags, plex);
             Marshal.FreeHGlobal(ptrX);
             Marshal.FreeHGlobal(ptrY);
         }
@@ -235,7 +235,7 @@ namespace TELLERA
         //short boxtype -> BOXTYPE，在GDSII文件中没有实际作用
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void ach(GDSIIout* gdsOUT, int* pointsX, int* pointsY, short count, int width, short layer, short datatype, short pathtype, short elflags, int plex)
+        //void Path(GDSIIout* gdsOUT, int* pointsX, int* pointsY, short count, int width, short layer, short datatype, short pathtype, short elflags, int plex)
         public void Path(int[] pointsX, int[] pointsY, int width, short layer, short datatype, short pathtype, short elflags, int plex)
         {
             // The same marshalling rules as Boundary apply. The count is taken from pointsX and
@@ -246,7 +246,7 @@ namespace TELLERA
             Marshal.Copy(pointsX, 0, ptrX, n);
             Marshal.Copy(pointsY, 0, ptrY, n);
 
-            GDSIIWriter.ach(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, width, layer, datatype, pathtype, elflags, plex);
+            GDSIIWriter.Path(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, width, layer, datatype, pathtype, elflags, plex);
             Marshal.FreeHGlobal(ptrX);
             Marshal.FreeHGlobal(ptrY);
         }
@@ -263,10 +263,10 @@ namespace TELLERA
         //double angle -> 逆时针旋转角度
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void aci(GDSIIout* gdsOUT, int pointsX, int pointsY, const char* msg, short layer, short type, short presentation,short pathtype, int width, short strans, double mag, double angle, short elflags, int plex)
+        //void Text(GDSIIout* gdsOUT, int pointsX, int pointsY, const char* msg, short layer, short type, short presentation,short pathtype, int width, short strans, double mag, double angle, short elflags, int plex)
         public void Text(int pointsX, int pointsY, string msg, short layer, short txtType, short presentation, short pathtype, int width, short strans, double mag, double angle, short elflags, int plex)
         {
-            GDSIIWriter.aci(gdsOUT, pointsX, pointsY, ConvertWideToChar(msg), layer, txtType, presentation, pathtype, width, strans, mag, angle, elflags, plex);
+            GDSIIWriter.Text(gdsOUT, pointsX, pointsY, ConvertWideToChar(msg), layer, txtType, presentation, pathtype, width, strans, mag, angle, elflags, plex);
         }
 
         //画节点
@@ -276,7 +276,7 @@ namespace TELLERA
         //short nodeType -> 节点类型，通常为0
         //short elflags -> 属性即特征量，通常写0为正常图形
         //int plex -> 其它标识，通常写0，代表默认
-        //void acl(GDSIIout *gdsOUT, int *pointsX, int *pointsY, short count, short layer, short nodeType, short elflags, int plex)
+        //void Node(GDSIIout *gdsOUT, int *pointsX, int *pointsY, short count, short layer, short nodeType, short elflags, int plex)
         public void Node(int[] pointsX, int[] pointsY, short layer, short nodeType, short elflags,  int plex)
         {
             // The same marshalling rules as Boundary apply. The count is taken from pointsX and
@@ -287,7 +287,7 @@ namespace TELLERA
             Marshal.Copy(pointsX, 0, ptrX, n);
             Marshal.Copy(pointsY, 0, ptrY, n);
 
-            GDSIIWriter.acl(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, layer, nodeType, elflags, plex);
+            GDSIIWriter.Node(gdsOUT, (int*)ptrX, (int*)ptrY, (short)n, layer, nodeType, elflags, plex);
             Marshal.FreeHGlobal(ptrX);
             Marshal.FreeHGlobal(ptrY);
 

@@ -31,25 +31,25 @@ namespace TELLERA
         }
 
         //初始化整个GDSIIout结构体（尚未打开文件）
-        public static GDSIIout* act(GDSIIout* gdsOUT)
+        public static GDSIIout* Init(GDSIIout* gdsOUT)
         {
             NativeMemory.Clear(gdsOUT, (nuint)sizeof(GDSIIout));
             return gdsOUT;
         }
 
         //BeginLib：创建文件，写HEADER、BGNLIB、LIBNAME、UNITS
-        public static void acs(GDSIIout* gdsOUT, sbyte* fileName, double dbUnit, double dbUnitInMeter)
+        public static void BeginLib(GDSIIout* gdsOUT, sbyte* fileName, double dbUnit, double dbUnitInMeter)
         {
             string path = Marshal.PtrToStringAnsi((IntPtr)fileName);
             gdsOUT->file = GCHandle.ToIntPtr(GCHandle.Alloc(new FileStream(path, FileMode.Create, FileAccess.Write)));
             Int2(gdsOUT, 0x0002, 600);
             Dates(gdsOUT, 0x0102);
-            Str(gdsOUT, 0x0206, Encoding.UTF8.GetBytes(Path.GetFileNameWithoutExtension(path)));
+            Str(gdsOUT, 0x0206, Encoding.UTF8.GetBytes(System.IO.Path.GetFileNameWithoutExtension(path)));
             Real8(gdsOUT, 0x0305, dbUnit, dbUnitInMeter);
         }
 
         //EndLib：写ENDLIB，然后关闭文件
-        public static void acn(GDSIIout* gdsOUT)
+        public static void EndLib(GDSIIout* gdsOUT)
         {
             Record(gdsOUT, 0x0400, default);
             GCHandle handle = GCHandle.FromIntPtr(gdsOUT->file);
@@ -59,20 +59,20 @@ namespace TELLERA
         }
 
         //BeginStructure：写BGNSTR、STRNAME
-        public static void acq(GDSIIout* gdsOUT, sbyte* strName)
+        public static void BeginStructure(GDSIIout* gdsOUT, sbyte* strName)
         {
             Dates(gdsOUT, 0x0502);
             Str(gdsOUT, 0x0606, strName);
         }
 
         //EndStructure：写ENDSTR
-        public static void aca(GDSIIout* gdsOUT)
+        public static void EndStructure(GDSIIout* gdsOUT)
         {
             Record(gdsOUT, 0x0700, default);
         }
 
         //Box：(x1,y1)到(x2,y2)的BOX元素
-        public static void acb(GDSIIout* gdsOUT, int x1, int y1, int x2, int y2, short layer, short boxtype, short elflags, int plex)
+        public static void Box(GDSIIout* gdsOUT, int x1, int y1, int x2, int y2, short layer, short boxtype, short elflags, int plex)
         {
             Element(gdsOUT, 0x2D00, elflags, plex);
             Int2(gdsOUT, 0x0D02, layer);
@@ -82,19 +82,19 @@ namespace TELLERA
         }
 
         //BoxWH：从(x,y)开始，宽w高h
-        public static void acc(GDSIIout* gdsOUT, int x, int y, int w, int h, short layer, short boxtype, short elflags, int plex)
+        public static void BoxWH(GDSIIout* gdsOUT, int x, int y, int w, int h, short layer, short boxtype, short elflags, int plex)
         {
-            acb(gdsOUT, x, y, x + w, y + h, layer, boxtype, elflags, plex);
+            Box(gdsOUT, x, y, x + w, y + h, layer, boxtype, elflags, plex);
         }
 
         //Square：以(x,y)为中心，边长side
-        public static void acd(GDSIIout* gdsOUT, int x, int y, int side, short layer, short boxtype, short elflags, int plex)
+        public static void Square(GDSIIout* gdsOUT, int x, int y, int side, short layer, short boxtype, short elflags, int plex)
         {
-            acc(gdsOUT, x - side / 2, y - side / 2, side, side, layer, boxtype, elflags, plex);
+            BoxWH(gdsOUT, x - side / 2, y - side / 2, side, side, layer, boxtype, elflags, plex);
         }
 
         //Boundary：count个顶点，再回到第一个
-        public static void ace(GDSIIout* gdsOUT, int* pointsX, int* pointsY, short count, short layer, short datatype, short elflags, int plex)
+        public static void Boundary(GDSIIout* gdsOUT, int* pointsX, int* pointsY, short count, short layer, short datatype, short elflags, int plex)
         {
             List<int> xy = Points(pointsX, pointsY, count);
             if (count > 0)
@@ -103,32 +103,32 @@ namespace TELLERA
         }
 
         //Circle：segmentNum个圆上的点，再回到第一个（360°处的点就是第一个点）
-        public static void acf(GDSIIout* gdsOUT, int centerX, int centerY, int radius, short segmentNum, short layer, short datatype, short elflags, int plex)
+        public static void Circle(GDSIIout* gdsOUT, int centerX, int centerY, int radius, short segmentNum, short layer, short datatype, short elflags, int plex)
         {
             Polygon(gdsOUT, ArcPoints(centerX, centerY, radius, 0, 360, segmentNum), layer, datatype, elflags, plex);
         }
 
         //Sector：圆心，startAng到endAng的segmentNum+1个点，再回到圆心
-        public static void acg(GDSIIout* gdsOUT, int centerX, int centerY, int radius, double startAng, double endAng, short segmentNum, short layer, short datatype, short elflags, int plex)
+        public static void Sector(GDSIIout* gdsOUT, int centerX, int centerY, int radius, double startAng, double endAng, short segmentNum, short layer, short datatype, short elflags, int plex)
         {
             List<int> xy = [centerX, centerY, .. ArcPoints(centerX, centerY, radius, startAng, endAng, segmentNum), centerX, centerY];
             Polygon(gdsOUT, xy, layer, datatype, elflags, plex);
         }
 
         //Arc：startAng到endAng的segmentNum+1个点组成的PATH
-        public static void acm(GDSIIout* gdsOUT, int centerX, int centerY, int radius, double startAng, double endAng, short segmentNum, int width, short layer, short datatype, short pathtype, short elflags, int plex)
+        public static void Arc(GDSIIout* gdsOUT, int centerX, int centerY, int radius, double startAng, double endAng, short segmentNum, int width, short layer, short datatype, short pathtype, short elflags, int plex)
         {
             PathElement(gdsOUT, ArcPoints(centerX, centerY, radius, startAng, endAng, segmentNum), width, layer, datatype, pathtype, elflags, plex);
         }
 
         //Path：count个顶点组成的PATH
-        public static void ach(GDSIIout* gdsOUT, int* pointsX, int* pointsY, short count, int width, short layer, short datatype, short pathtype, short elflags, int plex)
+        public static void Path(GDSIIout* gdsOUT, int* pointsX, int* pointsY, short count, int width, short layer, short datatype, short pathtype, short elflags, int plex)
         {
             PathElement(gdsOUT, Points(pointsX, pointsY, count), width, layer, datatype, pathtype, elflags, plex);
         }
 
         //Node：count个顶点组成的NODE
-        public static void acl(GDSIIout* gdsOUT, int* pointsX, int* pointsY, short count, short layer, short nodeType, short elflags, int plex)
+        public static void Node(GDSIIout* gdsOUT, int* pointsX, int* pointsY, short count, short layer, short nodeType, short elflags, int plex)
         {
             Element(gdsOUT, 0x1500, elflags, plex);
             Int2(gdsOUT, 0x0D02, layer);
@@ -138,7 +138,7 @@ namespace TELLERA
         }
 
         //Sref：在(x,y)放置结构strName
-        public static void acj(GDSIIout* gdsOUT, sbyte* strName, int x, int y, short strans, double mag, double angle, short elflags, int plex)
+        public static void Sref(GDSIIout* gdsOUT, sbyte* strName, int x, int y, short strans, double mag, double angle, short elflags, int plex)
         {
             Element(gdsOUT, 0x0A00, elflags, plex);
             Str(gdsOUT, 0x1206, strName);
@@ -148,7 +148,7 @@ namespace TELLERA
         }
 
         //Aref：col列row行的阵列，三个点为原点、列末端、行末端
-        public static void ack(GDSIIout* gdsOUT, sbyte* strName, int* pointsX, int* pointsY, short col, short row, short strans, double mag, double angle0, short elflags, int plex)
+        public static void Aref(GDSIIout* gdsOUT, sbyte* strName, int* pointsX, int* pointsY, short col, short row, short strans, double mag, double angle0, short elflags, int plex)
         {
             Element(gdsOUT, 0x0B00, elflags, plex);
             Str(gdsOUT, 0x1206, strName);
@@ -159,7 +159,7 @@ namespace TELLERA
         }
 
         //Text：在(x,y)写文本msg
-        public static void aci(GDSIIout* gdsOUT, int pointsX, int pointsY, sbyte* msg, short layer, short type, short presentation, short pathtype, int width, short strans, double mag, double angle, short elflags, int plex)
+        public static void Text(GDSIIout* gdsOUT, int pointsX, int pointsY, sbyte* msg, short layer, short type, short presentation, short pathtype, int width, short strans, double mag, double angle, short elflags, int plex)
         {
             Element(gdsOUT, 0x0C00, elflags, plex);
             Int2(gdsOUT, 0x0D02, layer);
